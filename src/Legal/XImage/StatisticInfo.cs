@@ -341,7 +341,7 @@ namespace Legal.XImage
             {
                 if (points[i - 1] < points[i] && points[i] > points[i + 1])
                 {
-                    Point p = new Point(i * segLength, points[i]);
+                    Point p = new Point((i - 1) * segLength, points[i]);
                     data.Add(p);
                 }
             }
@@ -368,7 +368,7 @@ namespace Legal.XImage
                 {
                     if (points[i - 1] > points[i] && points[i] < points[i + 1])
                     {
-                        Point p = new Point(i * segLength, points[i]);
+                        Point p = new Point((i - 1) * segLength, points[i]);
                         valleys.Add(p);
                     }
                 }
