@@ -716,7 +716,7 @@ namespace PelbeRo
         /// so callers pass the term counts minus one. Y is done by Horner; x uses a running power
         /// in weight.
         /// </summary>
-        private static double Polynomial(double[,] alpha, int m, int n, double x, double y)
+        internal static double Polynomial(double[,] alpha, int m, int n, double x, double y)
         {
             double sum = 0;
             double weight = 1;
@@ -739,7 +739,7 @@ namespace PelbeRo
         }
 
         // 多项式拟合
-        private static void fit1(double[] x, double[] y, double[,] z, int n, int m,
+        internal static void fit1(double[] x, double[] y, double[,] z, int n, int m,
           out double[,] a, ref int p, ref int q, out double[] dt)
         {
             //拟合函数:z =a(0,0)+a(1,0)*x+a(0,1)*y+a(2,0)*x*x+a(0,2)*y*y+a(1,1)*x*y
