@@ -73,6 +73,16 @@ namespace Legal.XImage.Tests
         }
 
         [Fact]
+        public void CleanScan_WithoutScottedKeepsSpecks()
+        {
+            int stride;
+            var b = Page(out stride);
+            ImageCleaner.CleanScan(new ProgressBar(), ref b, stride, W, H, scotted: false);
+            Assert.Equal(255, b[80 * stride + 110 * 3]);
+            Assert.True(b[151 * stride + 121 * 3] < 255);
+        }
+
+        [Fact]
         public void GrayConversion_AndColourTest()
         {
             int stride = 8;
