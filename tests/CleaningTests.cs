@@ -73,6 +73,31 @@ namespace Legal.XImage.Tests
         }
 
         [Fact]
+        public void CleanPage_KeepsFaintStrokeBesideDarkOne()
+        {
+            int stride = (W * 3 + 3) / 4 * 4;
+            for (int twin = 0; twin < 2; twin++)
+            {
+                var bytes = new byte[stride * H];
+                for (int y = 0; y < H; y++)
+                    for (int x = 0; x < W; x++)
+                    {
+                        int g = y % 30 >= 10 && y % 30 < 22 && x % 25 < 3 ? 30 : 220;
+                        if (y >= 60 && y < 100 && x >= 100 && x < 108)
+                            g = x < 103 ? 20 : 187;
+                        int i = y * stride + x * 3;
+                        bytes[i] = bytes[i + 1] = bytes[i + 2] = (byte)g;
+                    }
+                if (twin == 0)
+                    DreamPhotography.ImagePrepare(null, ref bytes, stride, W, H);
+                else
+                    ImageCleaner.CleanScan(new ProgressBar(), ref bytes, stride, W, H);
+                Assert.Equal(0, bytes[80 * stride + 101 * 3]);
+                Assert.True(bytes[80 * stride + 105 * 3] < 255);
+            }
+        }
+
+        [Fact]
         public void CleanScan_WithoutScottedKeepsSpecks()
         {
             int stride;

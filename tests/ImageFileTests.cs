@@ -82,9 +82,8 @@ namespace Legal.XImage.Tests
 
             Assert.Equal(0x89, Head(Path.Combine(dir, "a.png"))[0]);
             Assert.Equal((byte)'B', Head(Path.Combine(dir, "a.bmp"))[0]);
-            // SaveImageFile matches extensions case-sensitively and knows no ".tif"; SaveImage lower-cases them.
-            Assert.Equal(0xFF, Head(Path.Combine(dir, "a.PNG"))[0]);
-            Assert.Equal(0xFF, Head(Path.Combine(dir, "a.tif"))[0]);
+            Assert.Equal(0x89, Head(Path.Combine(dir, "a.PNG"))[0]);
+            Assert.Equal((byte)'I', Head(Path.Combine(dir, "a.tif"))[0]);
             Assert.Equal(0x89, Head(Path.Combine(dir, "b.PNG"))[0]);
             Assert.Equal((byte)'I', Head(Path.Combine(dir, "b.tif"))[0]);
             Assert.Equal(0xFF, Head(Path.Combine(dir, "b.xyz"))[0]);

@@ -60,10 +60,8 @@ namespace Legal.XImage.Tests
             info.Append(100, 255);
             Assert.Equal(153, info.SumCount);
             Assert.Equal(240, info.MaxIndexOf);
-            // Gray histograms (Index a multiple of 7) take their maximum below LimitMax.
-            Assert.Equal(50, info.MaxCount);
-            Assert.Equal(60, Histogram(1, 10, 50, 240, 60).MaxCount);
-            Assert.Equal(1, info.SumOffset);
+            Assert.Equal(60, info.MaxCount);
+            Assert.Equal(2, info.SumOffset);
             Assert.Equal(1, info.MaxOffset);
             Assert.Equal(10, info.Left);
             Assert.Equal(250, info.Right);
@@ -95,7 +93,11 @@ namespace Legal.XImage.Tests
             Assert.Equal(80, first_gray);
 
             var twin = Histogram(0, 48, 40, 80, 5, 160, 100).TopPoints(out first_gray);
-            Assert.Equal(new[] { new Point(48, 40), new Point(160, 100) }, twin);
+            Assert.Equal(new[] { new Point(160, 100), new Point(48, 40) }, twin);
+            Assert.Equal(64, first_gray);
+
+            var three = Histogram(0, 48, 100, 64, 3, 80, 60, 96, 3, 112, 40).TopPoints(out first_gray);
+            Assert.Equal(new[] { new Point(48, 100), new Point(80, 60) }, three);
             Assert.Equal(64, first_gray);
 
             Assert.Empty(Histogram(0, 96, 10).TopPoints(out first_gray));

@@ -51,7 +51,8 @@ namespace PelbeRo
         {
             try
             {
-                if (bitmap.PixelFormat != PixelFormat.Format24bppRgb)
+                bool converted = bitmap.PixelFormat != PixelFormat.Format24bppRgb;
+                if (converted)
                 {
                     bitmap = ConvertTo24(bitmap);
                 }
@@ -68,6 +69,10 @@ namespace PelbeRo
                 #endregion
 
                 bitmap.UnlockBits(bmpData);
+                if (converted)
+                {
+                    bitmap.Dispose();
+                }
                 return img_bytes;
 
             }
@@ -90,9 +95,9 @@ namespace PelbeRo
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                     g.PageUnit = GraphicsUnit.Pixel;
 
-                    // Drawn unscaled at the pixel's own coordinates, so the pixel grid is copied
-                    // one to one.
-                    g.DrawImageUnscaled(bmpIn, 0, 0);
+                    // Drawn at its own pixel size, whatever its resolution, so the pixel grid is
+                    // copied one to one.
+                    g.DrawImage(bmpIn, 0, 0, bmpIn.Width, bmpIn.Height);
                 }
 
                 return bmpOut;
@@ -124,9 +129,8 @@ namespace PelbeRo
                     fileInput.Close();
                     fileInput.Dispose();
 
+                    // The memory stream stays open: the bitmap reads from it for its whole life.
                     Bitmap img = (Bitmap)Bitmap.FromStream(memory);
-                    memory.Close();
-                    memory.Dispose();
 
                     return img;
                 }
@@ -432,12 +436,12 @@ namespace PelbeRo
                             // 102: 256*(82/164) = 128.
                             int _uchar = (int)(256 * (double)(img_gray_bytes[x, y] - base_bottom) / (double)(threshold  - depth - base_bottom));
                             _uchar = _uchar > 255 ? 255 : (_uchar < 0 ? 0 : _uchar);
-                            img_gray_bytes[x, y] = (byte)_uchar;
 
                             if (loop == 1)
                             {
                                 offset_bytes[x, y] = (byte)(threshold - depth - img_gray_bytes[x, y]);
                             }
+                            img_gray_bytes[x, y] = (byte)_uchar;
                         }
                         else
                         {

@@ -37,7 +37,8 @@ namespace Legal.XImage
             {
                 // Non-24bpp images are redrawn into a new 24bpp bitmap so callers can always index
                 // pixels as 3 bytes B,G,R.
-                if (bitmap.PixelFormat != PixelFormat.Format24bppRgb)
+                bool converted = bitmap.PixelFormat != PixelFormat.Format24bppRgb;
+                if (converted)
                     bitmap = ConvertTo24(bitmap);
                 Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
                 BitmapData bmd = bitmap.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
@@ -49,6 +50,8 @@ namespace Legal.XImage
                 byte[] rgb_data = new byte[img_bytes_long];
                 Marshal.Copy(ptr_first, rgb_data, 0, img_bytes_long);
                 bitmap.UnlockBits(bmd);
+                if (converted)
+                    bitmap.Dispose();
                 return rgb_data;
             }
             catch (Exception e)
@@ -69,9 +72,9 @@ namespace Legal.XImage
                     g.PixelOffsetMode = PixelOffsetMode.HighSpeed;
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
                     g.PageUnit = GraphicsUnit.Pixel;
-                    // Drawn at its own resolution and with nearest-neighbour so pixels are copied
-                    // one-to-one rather than resampled.
-                    g.DrawImageUnscaled(bmpIn, 0, 0);
+                    // Drawn at its own pixel size, whatever its resolution, and with
+                    // nearest-neighbour so pixels are copied one-to-one rather than resampled.
+                    g.DrawImage(bmpIn, 0, 0, bmpIn.Width, bmpIn.Height);
                 }
                 return bmpOut;
             }
@@ -104,8 +107,8 @@ namespace Legal.XImage
                     MemoryStream ms = new MemoryStream(array);
                     fs.Close(); fs.Dispose();
 
+                    // The memory stream stays open: the bitmap reads from it for its whole life.
                     Bitmap btp = (Bitmap)Image.FromStream(ms);
-                    ms.Close(); ms.Dispose();
                     return btp;
                 }
             }
@@ -137,9 +140,8 @@ namespace Legal.XImage
                 FileInfo fi = new FileInfo(filename);
                 if (!Directory.Exists(fi.Directory.FullName))
                     Directory.CreateDirectory(fi.Directory.FullName);
-                // The extension match is case sensitive, so ".PNG" or ".tif" fall to the default
-                // and are written as JPEG.
-                switch (fi.Extension)
+                // Unknown extensions are written as JPEG.
+                switch (fi.Extension.ToLower())
                 {
                     case ".png":
                         img.Save(filename, ImageFormat.Png);
@@ -147,6 +149,7 @@ namespace Legal.XImage
                     case ".gif":
                         img.Save(filename, ImageFormat.Gif);
                         break;
+                    case ".tif":
                     case ".tiff":
                         img.Save(filename, ImageFormat.Tiff);
                         break;

@@ -158,13 +158,13 @@ namespace Legal.XImage
                         {
                             int dval = (int)(256.0 * (img_gray_bytes[x, y] - MIN_WHITE) / (THR2255 - depth - MIN_WHITE));
                             dval = dval > 255 ? 255 : dval < 0 ? 0 : dval;
-                            img_gray_bytes[x, y] = (byte)dval;
                             if (loop == 1)
                             {
                                 // Only the second pass records how far each pixel lies below the
-                                // background; ScottedFinding relies on it.
+                                // background, before it is stretched; ScottedFinding relies on it.
                                 offset_bytes[x, y] = (byte)(THR2255 - depth - img_gray_bytes[x, y]);
                             }
+                            img_gray_bytes[x, y] = (byte)dval;
                         }
                         else
                         {

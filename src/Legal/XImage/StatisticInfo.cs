@@ -39,10 +39,7 @@ namespace Legal.XImage
             int max = 0;
 
 
-            // Tiles whose Index is a multiple of 7 only consider levels below ColorGrade.LimitMax;
-            // every other tile scans all 256 entries.
-            int limit = (Index % 7 == 0) ? ColorGrade.LimitMax : 256;
-            for (int i = 0; i < limit; i++)
+            for (int i = 0; i < 256; i++)
             {
                 if (array[i] > max)
                     max = array[i];
@@ -125,8 +122,7 @@ namespace Legal.XImage
             get
             {
                 int sum = 0;
-                // Level 255 is left out of the sum.
-                for (int i = 0; i <= 254; i++)
+                for (int i = 0; i <= 255; i++)
                 {
                     sum += Offset[i];
                 }
@@ -157,12 +153,11 @@ namespace Legal.XImage
                     //灰度值求和
                 int sum = SumCount;
                 int sum0 = 0;
-                for (int i = 1; i <= 127; i++)
+                for (int i = 0; i <= 127; i++)
                 {
                     sum0 += Count[i];
-                    // Returns the first level from 1 where the running count exceeds 1% of all
-                    // pixels; level 0 is never counted, and 0 comes back when no level below 128
-                    // qualifies.
+                    // Returns the first level from 0 where the running count exceeds 1% of all
+                    // pixels, and 0 when no level below 128 qualifies.
                     if (sum0 > sum * 0.01)
                     {
                         return (byte)i;
@@ -345,8 +340,8 @@ namespace Legal.XImage
                     data.Add(p);
                 }
             }
-            // Sorts by ascending window sum, so the lowest qualifying peaks come first.
-            data.Sort((a, b) => { return a.Y - b.Y; });
+            // Sorts by descending window sum, so the highest qualifying peaks come first.
+            data.Sort((a, b) => { return b.Y - a.Y; });
 
             List<Point> newData = new List<Point>();
             for (int i = 0; (i < data.Count) && (newData.Count < 2); i++)
@@ -372,11 +367,10 @@ namespace Legal.XImage
                         valleys.Add(p);
                     }
                 }
-                // This comparer uses only the first argument's X, so the resulting order is not a
-                // consistent sort.
+                // The valley nearest the highest peak comes first.
                 valleys.Sort((a, b) =>
                 {
-                    return a.X - newData[0].X;
+                    return Math.Abs(a.X - newData[0].X) - Math.Abs(b.X - newData[0].X);
                 });
 
                 if (valleys.Count > 0)
