@@ -312,21 +312,18 @@ namespace PelbeRo
                             sum_count = 0;
                             sum = 0;
 
-                            for (int x_off = 0; x_off < mesh_block_width && y + x_off < img_height; x_off++)
+                            for (int y_off = 0; y_off < mesh_block_width && y + y_off < img_height; y_off++)
                             {
-                                for (int y_off = 0; y_off < mesh_block_width && x + y_off < img_width; y_off++)
+                                for (int x_off = 0; x_off < mesh_block_width && x + x_off < img_width; x_off++)
                                 {
-                                    double gray = img_gray_bytes[x + y_off, y + x_off];
+                                    double gray = img_gray_bytes[x + x_off, y + y_off];
 
                                     if (i == 0)
                                     {
-                                        // Loop counters are swapped in meaning: x_off steps rows
-                                        // and y_off steps columns; the indexing below matches
-                                        // that.
                                         if (loop == 0 && x > img_width / 3 && x < img_width * 2 / 3 && y > img_height / 3 && y < img_height * 2 / 3 && gray < pixel_min && gray < 128)
                                         {
-                                            i_bottom = x + y_off;
-                                            j_bottom = y + x_off;
+                                            i_bottom = x + x_off;
+                                            j_bottom = y + y_off;
                                             pixel_min = gray;
                                         }
 
