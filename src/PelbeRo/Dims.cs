@@ -527,36 +527,36 @@ namespace PelbeRo
                     {
                         int i = y * img_stride + x * 3;
 
-                        byte _bs = img_bytes_colorful[i++];
-                        byte _get = img_bytes_colorful[i++];
-                        byte _bule = img_bytes_colorful[i];
+                        byte _blue = img_bytes_colorful[i++];
+                        byte _green = img_bytes_colorful[i++];
+                        byte _red = img_bytes_colorful[i];
 
                         // Arguments are passed as (red, green, blue) from the BGR byte order;
                         // IsColorful is symmetric, so the order does not matter there.
-                        if (IsColorful(_bule, _get, _bs))
+                        if (IsColorful(_red, _green, _blue))
                         {
                             // A clearly dominant channel, more than 16 above both others, is
                             // boosted by 32 and capped at 255 so that colour marks stand out on
                             // the cleaned page.
-                            if (_bule > _get + 16 && _bule > _bs + 16)
+                            if (_red > _green + 16 && _red > _blue + 16)
                             {
-                                _bule = (byte)(_bule >= 255 - 32 ? 255 : _bule + 32);
+                                _red = (byte)(_red >= 255 - 32 ? 255 : _red + 32);
                             }
-                            if (_get > _bs + 16 && _get > _bule + 16)
+                            if (_green > _blue + 16 && _green > _red + 16)
                             {
-                                _get = (byte)(_get >= 255 - 32 ? 255 : _get + 32);
+                                _green = (byte)(_green >= 255 - 32 ? 255 : _green + 32);
                             }
-                            if (_bs > _bule + 16 && _bs > _get + 16)
+                            if (_blue > _red + 16 && _blue > _green + 16)
                             {
-                                _bs = (byte)(_bs >= 255 - 32 ? 255 : _bs + 32);
+                                _blue = (byte)(_blue >= 255 - 32 ? 255 : _blue + 32);
                             }
 
                             // Steps i back to the pixel's blue byte to write B, G, R over the
                             // grayscale output.
                             i = i - 2;
-                            img_bytes[i++] = _bs;
-                            img_bytes[i++] = _get;
-                            img_bytes[i] = _bule;
+                            img_bytes[i++] = _blue;
+                            img_bytes[i++] = _green;
+                            img_bytes[i] = _red;
                         }
                     }
                 }
