@@ -117,12 +117,12 @@ namespace PelbeRo
                 using (System.IO.FileStream fileInput = new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     Byte[] bytes = new byte[fileInput.Length];
-                    int numBytesToRead = 0;
+                    int numBytesRead = 0;
                     int n = 0;
                     do
                     {
-                        n = fileInput.Read(bytes, numBytesToRead, bytes.Length - numBytesToRead);
-                        numBytesToRead = numBytesToRead + n;
+                        n = fileInput.Read(bytes, numBytesRead, bytes.Length - numBytesRead);
+                        numBytesRead = numBytesRead + n;
                     } while (n > 0);
 
                     System.IO.MemoryStream memory = new System.IO.MemoryStream(bytes);
