@@ -38,23 +38,23 @@ namespace Legal.XImage
             int Y_SIZE = img_height / SquareSize;
             var Y_AXIS = new double[Y_SIZE];
             var AV1 = new double[X_SIZE, Y_SIZE];
-            double averge = 0, MIN_WHITE = 0;
+            double average = 0, MIN_WHITE = 0;
             var grids = new Hashtable();
             var offset_bytes = new byte[img_width, img_height];
             for (int loop = 0; loop < 2; loop++)
             {
-                int k = 0;
-                for (int y = 0; (y < img_height) && (k < Y_SIZE); k++)
+                int block_y = 0;
+                for (int y = 0; (y < img_height) && (block_y < Y_SIZE); block_y++)
                 {
                     if (y / SquareSize % 10 == 0 && bar != null)
                     {
                         bar.Value = loop * img_height * 2 + y;
                         bar.Refresh();
                     }
-                    if (loop == 0) Y_AXIS[k] = y;
-                    for (int x = 0, MT = 0; (x < img_width) && (MT < X_SIZE); MT++)
+                    if (loop == 0) Y_AXIS[block_y] = y;
+                    for (int x = 0, block_x = 0; (x < img_width) && (block_x < X_SIZE); block_x++)
                     {
-                        if (loop == 0 && k == 0) X_AXIS[MT] = x;
+                        if (loop == 0 && block_y == 0) X_AXIS[block_x] = x;
                         int dX = 0, dY = 0;
                         double MIN = 256;
                         int sdv = 0;
@@ -89,9 +89,9 @@ namespace Legal.XImage
                                     }
                                     if (r == 1)
                                     {
-                                        if (p > averge)
+                                        if (p > average)
                                         {
-                                            standard_deviation += (p - averge) * (p - averge);
+                                            standard_deviation += (p - average) * (p - average);
                                             sdv++;
                                         }
                                     }
@@ -99,17 +99,17 @@ namespace Legal.XImage
                             }
                             if (r == 0)
                             {
-                                averge = standard_deviation / sdv;
+                                average = standard_deviation / sdv;
                             }
                         }
-                        if (sdv > 0 && MT < X_SIZE && k < Y_SIZE)
+                        if (sdv > 0 && block_x < X_SIZE && block_y < Y_SIZE)
                         {
                             //计算1块的MAD，重点考虑白色像素点，减少美工文字的影响
-                            AV1[MT, k] = Math.Sqrt(standard_deviation / sdv) + averge;
+                            AV1[block_x, block_y] = Math.Sqrt(standard_deviation / sdv) + average;
                         }
                         else
                         {
-                            AV1[MT, k] = averge;
+                            AV1[block_x, block_y] = average;
                         }
                         if (loop == 0)
                         {
@@ -143,26 +143,26 @@ namespace Legal.XImage
                 int jy = img_height / 256;
                 jy = jy > 10 ? 10 : jy < 5 ? 5 : jy;
                 double[,] poly;
-                double[] x_pow;
-                CurveFitting_2.hpir2(X_AXIS, Y_AXIS, AV1, X_SIZE, Y_SIZE, out poly, ref jx, ref jy, out x_pow);
+                double[] delta;
+                CurveFitting_2.hpir2(X_AXIS, Y_AXIS, AV1, X_SIZE, Y_SIZE, out poly, ref jx, ref jy, out delta);
                 Parallel.For(0, img_height, y =>
                 {
                     for (int x = 0; x < img_width; x++)
                     {
-                        var THR2255 = (int)CurveFitting_2.nbply(poly, jx - 1, jy - 1, x, y);
-                        THR2255 = THR2255 > 255 ? 255 : THR2255 < 0 ? 0 : THR2255;
+                        var threshold = (int)CurveFitting_2.nbply(poly, jx - 1, jy - 1, x, y);
+                        threshold = threshold > 255 ? 255 : threshold < 0 ? 0 : threshold;
                         // Pixels at least depth darker than the fitted background are stretched
                         // between MIN_WHITE and that threshold; everything else becomes pure
                         // white.
-                        if (img_gray_bytes[x, y] < THR2255 - depth)
+                        if (img_gray_bytes[x, y] < threshold - depth)
                         {
-                            int dval = (int)(256.0 * (img_gray_bytes[x, y] - MIN_WHITE) / (THR2255 - depth - MIN_WHITE));
+                            int dval = (int)(256.0 * (img_gray_bytes[x, y] - MIN_WHITE) / (threshold - depth - MIN_WHITE));
                             dval = dval > 255 ? 255 : dval < 0 ? 0 : dval;
                             if (loop == 1)
                             {
                                 // Only the second pass records how far each pixel lies below the
                                 // background, before it is stretched; ScottedFinding relies on it.
-                                offset_bytes[x, y] = (byte)(THR2255 - depth - img_gray_bytes[x, y]);
+                                offset_bytes[x, y] = (byte)(threshold - depth - img_gray_bytes[x, y]);
                             }
                             img_gray_bytes[x, y] = (byte)dval;
                         }
