@@ -431,7 +431,7 @@ namespace PelbeRo
 
                             // For example, with threshold 200, depth 16, base_bottom 20 and gray
                             // 102: 256*(82/164) = 128.
-                            int _uchar = (int)(256 * (double)(img_gray_bytes[x, y] - base_bottom) / (double)(threshold  - depth - base_bottom));
+                            int _uchar = (int)(256 * (img_gray_bytes[x, y] - base_bottom) / (threshold  - depth - base_bottom));
                             _uchar = _uchar > 255 ? 255 : (_uchar < 0 ? 0 : _uchar);
 
                             if (loop == 1)

@@ -344,7 +344,7 @@ namespace Legal.XImage
         static long HV(int x, int y)
         {
             // Key is unique only while y < 100000.
-            return (long)x * 100000L + y;
+            return x * 100000L + y;
         }
 
         public static byte[,] ImageGray(byte[] img_bytes, int img_stride, int img_width, int img_height)

@@ -309,7 +309,6 @@ namespace Legal.XImage
             // Holds 17 window sums plus a zero at each end, so every sum has a neighbour on both
             // sides for the peak and valley tests.
             int [] points = new int[256 / segLength +3];
-            int max = MaxOf(Count);
             
 
             points[0] = 0;
@@ -495,7 +494,7 @@ namespace Legal.XImage
             int max = MaxOf(Count);
             // Label shows Index / 7, the peak count and the total count, centred using the
             // measured width.
-            SizeF size = g.MeasureString(((Index / 7) + ":" + max.ToString() + "/" + SumCount.ToString()).ToString(), f);
+            SizeF size = g.MeasureString((Index / 7) + ":" + max.ToString() + "/" + SumCount.ToString(), f);
 
             g.DrawString((Index / 7).ToString() + ":" + max.ToString() + "/" + SumCount.ToString(), f, new SolidBrush(Color.Black), new PointF(width / 2 - size.Width / 2, 6));
             // Uses the width of the first label, so this line is only roughly centred.
