@@ -144,12 +144,12 @@ namespace Legal.XImage
                 jy = jy > 10 ? 10 : jy < 5 ? 5 : jy;
                 double[,] poly;
                 double[] delta;
-                CurveFitting_2.hpir2(X_AXIS, Y_AXIS, AV1, X_SIZE, Y_SIZE, out poly, ref jx, ref jy, out delta);
+                CurveFitting.hpir2(X_AXIS, Y_AXIS, AV1, X_SIZE, Y_SIZE, out poly, ref jx, ref jy, out delta);
                 Parallel.For(0, img_height, y =>
                 {
                     for (int x = 0; x < img_width; x++)
                     {
-                        var threshold = (int)CurveFitting_2.nbply(poly, jx - 1, jy - 1, x, y);
+                        var threshold = (int)CurveFitting.nbply(poly, jx - 1, jy - 1, x, y);
                         threshold = threshold > 255 ? 255 : threshold < 0 ? 0 : threshold;
                         // Pixels at least depth darker than the fitted background are stretched
                         // between MIN_WHITE and that threshold; everything else becomes pure

@@ -5,7 +5,7 @@ namespace Legal.XImage
     /// <summary>
     /// Polynomial surface fit used by DreamPhotography; the fit itself lives in ImageCleaner.
     /// </summary>
-    public static class CurveFitting_2
+    public static class CurveFitting
     {
         public static void hpir2(double[] x, double[] y, double[,] z, int n, int m, out double[,] a, ref int p, ref int q, out double[] dt)
         {
