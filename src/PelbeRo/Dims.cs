@@ -471,9 +471,9 @@ namespace PelbeRo
                         {
                             double dark_bottom;
                             int dark_dots;
-                            Hashtable[] bb = NewGetScottedArea(scotted_gray_bytes, offset_bytes, img_width, img_height, x, y, out dark_bottom, out dark_dots);
-                            Hashtable hash_others = bb[0];
-                            Hashtable hash_dark_others = bb[1];
+                            Hashtable[] areas = NewGetScottedArea(scotted_gray_bytes, offset_bytes, img_width, img_height, x, y, out dark_bottom, out dark_dots);
+                            Hashtable hash_others = areas[0];
+                            Hashtable hash_dark_others = areas[1];
 
                             if (hash_others.Count > 0)
                             {
